@@ -37,8 +37,8 @@ namespace LanteRen.Tests
 
         public string Read(string path) => System.IO.File.ReadAllText(File(path));
 
-        /// <summary>Console lines; what was printed since the last call, without markup.</summary>
-        public string Run(params string[] lines) => ZChat.Strip(Raw(lines));
+        /// <summary>Console lines; what was printed since the last call, without markup or the default text colour.</summary>
+        public string Run(params string[] lines) => ZChat.Strip(Raw(lines)).Replace(" {colour F8ECE0}", "");
 
         /// <summary>Console lines; what was printed since the last call, as it was printed.</summary>
         public string Raw(params string[] lines)
