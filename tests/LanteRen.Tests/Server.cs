@@ -17,9 +17,10 @@ namespace LanteRen.Tests
 
         public Host Host { get; private set; }
 
-        /// <summary>kits: the Kit elements of Kits.xml; none writes no file.</summary>
-        public Server(string kits = null, string config = null)
+        /// <summary>kits: the Kit elements of Kits.xml, config and data: the insides of their files; none writes no file.</summary>
+        public Server(string kits = null, string config = null, string data = null)
         {
+            if (data != null) Write("Plugins/LanteRen/Data.xml", "<LanteRenData>" + data + "</LanteRenData>");
             if (kits != null) Write("Plugins/LanteRen/Kits.xml", "<KitsDatabase><Kits>" + kits + "</Kits></KitsDatabase>");
             if (config != null) Write("Plugins/LanteRen/LanteRen.configuration.xml", "<LanteRenConfiguration>" + config + "</LanteRenConfiguration>");
             Start();
