@@ -37,14 +37,14 @@ namespace LanteRen.Tests
         [Fact]
         public void LongListingsGoOutInSendsOfAtMost1800Bytes()
         {
-            string name = new string('k', 58);
-            using var server = new Server(string.Concat(Enumerable.Range(10, 40).Select(n => "<Kit Name=\"" + name + n + "\" />")));
+            string name = new string('k', 130);
+            using var server = new Server(string.Concat(Enumerable.Range(10, 25).Select(n => "<Kit Name=\"" + name + n + "\" />")));
             string[] sends = server.Raw("kits").Split('\n').Skip(1).Where(s => s.Length > 0).ToArray();
 
-            // Each name takes 89 bytes of markup, so 19 of them and their commas fit in 1800.
-            Assert.Equal(new[] { 19, 19, 2 }, sends.Select(s => s.Split(',').Length));
+            // Each name takes 162 bytes of markup: ten and their commas make 1638, an eleventh would make 1802.
+            Assert.Equal(new[] { 10, 10, 5 }, sends.Select(s => s.Split(',').Length));
             Assert.StartsWith("Your kits: " + name + "10, ", sends[0]);
-            Assert.StartsWith(name + "29, ", sends[1]);
+            Assert.StartsWith(name + "20, ", sends[1]);
         }
     }
 }
