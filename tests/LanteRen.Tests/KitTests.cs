@@ -16,7 +16,7 @@ namespace LanteRen.Tests
             + "<Kit Name=\"paid\" PriceXp=\"30\"><Items><Item Id=\"103\" /></Items></Kit>"
             + "<Kit Name=\"order\"><Items><Item Id=\"103\" Amount=\"2\" /><Item Id=\"104\" Page=\"Hands\" X=\"0\" Y=\"0\" />"
             + "<Item Id=\"104\" Page=\"Hands\" X=\"0\" Y=\"0\" /><Item Id=\"105\" Page=\"Secondary\" /><Item Id=\"101\" Page=\"Primary\" /></Items></Kit>"
-            + "<Kit Name=\"rifle\"><Items><Item Id=\"101\" Page=\"Primary\" /></Items></Kit>"
+            + "<Kit Name=\"rifle\" VehicleId=\"999\"><Items><Item Id=\"101\" Page=\"Primary\" /></Items></Kit>"
             + "<Kit Name=\"hat\"><Items><Item Id=\"205\" Page=\"Wear\" Quality=\"50\" /><Item Id=\"103\" /></Items></Kit>"
             + "<Kit Name=\"bag\"><Items><Item Id=\"209\" Page=\"Wear\" /></Items></Kit>";
 
@@ -114,7 +114,7 @@ namespace LanteRen.Tests
 
             Assert.Contains("holds Pistol", server.Run("join Ann 1 kit kit.order kit.rifle", "as Ann /kit order"));
             Assert.DoesNotContain("equip", server.Run("give Ann 105 Hands 0 2", "join Bob 2 kit kit.rifle", "as Ann /kit rifle"));
-            Assert.Contains("[equip -> Bob] holds Hunting Rifle", server.Run("as Bob /kit rifle"));
+            Assert.Contains("[equip -> Bob] holds Hunting Rifle\n[Warning] [LanteRen] Kit rifle: vehicle 999 not found.", server.Run("as Bob /kit rifle"));
         }
 
         [Fact]
@@ -127,6 +127,19 @@ namespace LanteRen.Tests
             Assert.Contains("Hands 5x3:\n[inventory Ann]   103 Canned Beans at 0,0 rot 0, amount 1, quality 100\n"
                 + "[inventory Ann]   205 Cap at 1,0 rot 0, amount 1, quality 100\n[inventory Ann]   209 School Bag at 3,0", server.Run("inventory Ann"));
             Assert.Equal("Field Pack", UnturnedPlayer.FromName("Ann").Player.clothing.backpackAsset.FriendlyName);
+        }
+
+        [Fact]
+        public void PublicCallsClaimWithTheRulesAndGiveWithout()
+        {
+            using var server = new Server(Kits);
+            server.Run("join Ann 1 kit.food", "kill Ann");
+            var ann = UnturnedPlayer.FromName("Ann");
+
+            Assert.False(server.Plugin.Claim(ann, server.Plugin.FindKit("food")));
+            Assert.Equal(0, server.Plugin.Give(ann, server.Plugin.FindKit("once")));
+            Assert.Equal(1, Items("Ann"));
+            Assert.Equal(0, server.Plugin.ClaimCount(1, "once"));
         }
 
         [Fact]
