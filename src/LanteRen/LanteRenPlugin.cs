@@ -150,8 +150,12 @@ namespace LanteRen
             player.Player.setPluginWidgetFlag(EPluginWidgetFlags.Modal, true);
 
             // The timer starts with the first open window, and TickWindows cancels it once none
-            // are left.
-            if (windows.Count == 1) InvokeRepeating("TickWindows", 1f, 1f);
+            // are left. One still running from earlier windows is cancelled first, so only one runs.
+            if (windows.Count == 1)
+            {
+                CancelInvoke("TickWindows");
+                InvokeRepeating("TickWindows", 1f, 1f);
+            }
 
             return true;
         }
@@ -213,8 +217,8 @@ namespace LanteRen
 
             // The slot number comes from the button name, for example "Kit_7_Button.Kits" gives 7.
             // It is bounded by the open window's kits, because the list may have changed since the
-            // window was sent.
-            if (Slot(button, "Kit_", out slot) && slot < window.Kits.Length)
+            // window was sent, and a kit deleted since then can't be claimed.
+            if (Slot(button, "Kit_", out slot) && slot < window.Kits.Length && Kits.Contains(window.Kits[slot]))
             {
                 // The window stays open when the claim fails, so the player can read the chat
                 // error and pick again.
@@ -637,9 +641,8 @@ namespace LanteRen
         // "1d 2h", "12m 3s": the same two-unit rule as FormatTime, without the words.
         internal string FormatTimeShort(TimeSpan span)
         {
-            // Zero or less reads as "0s". A positive span under one second matches no unit and
-            // gives an empty string.
-            if (span <= TimeSpan.Zero) return Translate("SecondShort", 0);
+            // Anything under one second, zero or less included, reads as "0s".
+            if (span < TimeSpan.FromSeconds(1)) return Translate("SecondShort", 0);
 
             List<string> parts = new List<string>(2);
 
@@ -783,8 +786,9 @@ namespace LanteRen
             int removed = ResetIn(cooldowns, steamId, kitName) + ResetIn(claims, steamId, kitName);
 
             // A steamId of 0 means every player and a null kitName means every kit. The global
-            // cooldown time is dropped only when one player is reset for all kits.
-            if (steamId != 0 && kitName == null) lastClaim.Remove(steamId);
+            // cooldown time is dropped when a player, or everyone, is reset for all kits.
+            if (steamId == 0 && kitName == null) lastClaim.Clear();
+            else if (kitName == null) lastClaim.Remove(steamId);
             // The return value counts cooldown and claim entries together, and the file is
             // rewritten only when something was removed.
             if (removed > 0) SaveData();

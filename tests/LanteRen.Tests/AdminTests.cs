@@ -80,6 +80,11 @@ namespace LanteRen.Tests
             Assert.Contains("<Claim SteamId=\"2\" Kit=\"food\" Count=\"1\" />", server.Read("Plugins/LanteRen/Data.xml"));
             Assert.Contains("Reset 2 cooldown(s) and claim(s) of all players.", server.Run("join Bob 2 kits.reset", "as Bob /resetkit all"));
             Assert.DoesNotContain("food", server.Read("Plugins/LanteRen/Data.xml"));
+
+            // Everyone's global cooldown goes too.
+            server.Plugin.Configuration.Instance.GlobalCooldown = 60;
+            server.Run("as Ann /kit food", "resetkit all");
+            Assert.Contains("You got kit aid.", server.Run("as Ann /kit aid"));
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace LanteRen.Tests
             Assert.Equal("2 hours 5 seconds", plugin.FormatTime(new TimeSpan(2, 0, 5)));
             Assert.Equal("1 day 3 hours", plugin.FormatTime(new TimeSpan(1, 3, 20, 0)));
             Assert.Equal("0s", plugin.FormatTimeShort(TimeSpan.Zero));
-            Assert.Equal("", plugin.FormatTimeShort(TimeSpan.FromMilliseconds(500)));
+            Assert.Equal("0s", plugin.FormatTimeShort(TimeSpan.FromMilliseconds(500)));
             Assert.Equal("1m 5s", plugin.FormatTimeShort(TimeSpan.FromSeconds(65)));
             Assert.Equal("2d 4h", plugin.FormatTimeShort(new TimeSpan(2, 4, 30, 1)));
         }

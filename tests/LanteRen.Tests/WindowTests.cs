@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Reflection;
 using Rocket.Unturned.Player;
+using StandIn;
 using Xunit;
 
 namespace LanteRen.Tests
@@ -49,8 +52,9 @@ namespace LanteRen.Tests
                 + "[ui -> Ann] show Detail.Kits\n[ui -> Ann] show Contents.Kits\n[ui -> Ann] image Contents.Kits = http://img/e.png\n", server.Run("click Ann Locked_4_Button.Kits"));
             Assert.Equal("[ui -> Ann] hide Detail.Kits\n[ui -> Ann] show Panel.Kits\n", server.Run("click Ann Back_Button.Kits"));
 
-            // Stale slots, malformed names and other effects' buttons do nothing.
-            Assert.Equal("", server.Run("click Ann Kit_9_Button.Kits", "click Ann Kit_-1_Button.Kits", "click Ann Kit_x_Button.Kits", "click Ann Locked_4_Button.Other", "click Ann Kit_0_Text.Kits"));
+            // Stale slots, a kit deleted since, malformed names and other effects' buttons do nothing.
+            server.Run("deletekit f");
+            Assert.Equal("", server.Run("click Ann Kit_5_Button.Kits", "click Ann Kit_9_Button.Kits", "click Ann Kit_-1_Button.Kits", "click Ann Kit_x_Button.Kits", "click Ann Locked_4_Button.Other", "click Ann Kit_0_Text.Kits"));
 
             // A claim that fails keeps the window open.
             Assert.Equal("[chat -> Ann] You already claimed kit c the maximum number of times (1).\n", server.Run("click Ann Kit_2_Button.Kits"));
@@ -66,10 +70,14 @@ namespace LanteRen.Tests
             server.Run(Ann, "join Bob 2 kits kit.f", "as Ann /kit a", "as Ann /kits", "as Bob /kits");
 
             string ticks = server.Run("wait 2");
-            Assert.Contains("[ui -> Ann] text Status_0_Text.Kits = 1s\n", ticks);
+            Assert.Contains("[ui -> Ann] text Status_0_Text.Kits = 1s\n[ui -> Ann] text Status_0_Text.Kits = 0s\n", ticks);
             Assert.Equal(ticks.Length, ticks.Replace("Status_1", "").Replace("[ui -> Bob]", "").Length);
 
             Assert.Equal("[host] Ann left\n", server.Run("leave Ann", "wait 1"));
+            // Bob's window, opened again as the only one, keeps one timer, not two.
+            server.Run("as Bob /kits");
+            var timers = typeof(Host).Assembly.GetType("StandIn.Scheduler").GetField("calls", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Single((IEnumerable)timers.GetValue(null));
             server.Host.Shutdown();
             Assert.StartsWith("[ui -> Bob] effect 47308 cleared\n[ui -> Bob] widget flag Modal off\n", server.Run());
         }
