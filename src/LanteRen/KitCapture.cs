@@ -35,9 +35,8 @@ namespace LanteRen
 
 				// Worn items are recorded at full amount, so From stores their Ammo as 0.
 				var worn = From(asset, q, s, Full(asset));
-				// Worn items take the page name KitPages gives for 254 and get no grid
-				// coordinates.
-				worn.Page = KitPages.Name(254);
+				// Worn items take the Wear page name and get no grid coordinates.
+				worn.Page = KitPages.Name(KitPages.Wear);
 				captured.Add(worn);
 			}
 

@@ -261,9 +261,9 @@ namespace LanteRen
 
             foreach (KitItem kitItem in kit.Items)
             {
-                // Items whose asset wasn't resolved are not counted. An item on page 255 counts
+                // Items whose asset wasn't resolved are not counted. An item on the Auto page counts
                 // its Amount, so 3 of them add 3; any other item adds 1 whatever its amount.
-                if (kitItem.Asset != null) items += kitItem.PageIndex == 255 && kitItem.Amount > 1 ? kitItem.Amount : 1;
+                if (kitItem.Asset != null) items += kitItem.PageIndex == KitPages.Auto && kitItem.Amount > 1 ? kitItem.Amount : 1;
             }
 
             Text(w.Tc, "KitName_Text.Kits", kit.Name);
