@@ -48,7 +48,7 @@ namespace LanteRen
 			{
 				// The right is checked only when a target is named. Claiming for yourself needs
 				// none here.
-				if (!caller.HasPermission("givekit"))
+				if (!caller.HasPermission(LanteRenPlugin.GivePermission))
 				{
 					plugin.Fail(caller, "KitGiveNoPermission");
 					return;
@@ -96,7 +96,7 @@ namespace LanteRen
 			if (caller is UnturnedPlayer player && plugin.OpenWindow(player)) return;
 
 			// Admins see no cooldown or claim counts in the listing. The price is still shown.
-			var admin = caller.HasPermission("kits.admin");
+			var admin = caller.HasPermission(LanteRenPlugin.AdminPermission);
 
 			// Own cooldowns and claim counts need the caller's Steam id; the console has none, so in
 			// the console listing everything is shown ready.
@@ -246,7 +246,7 @@ namespace LanteRen
 		public string        Help          => "Delete a kit";
 		public string        Syntax        => "<name>";
 		public List<string>  Aliases       => new List<string> { "dkit" };
-		public List<string>  Permissions   => new List<string> { "kits.admin" };
+		public List<string>  Permissions   => new List<string> { LanteRenPlugin.AdminPermission };
 
 		public void Execute(IRocketPlayer caller, string[] command)
 		{
@@ -290,7 +290,7 @@ namespace LanteRen
 		public string        Help          => "Reset kit cooldowns and claim limits of a player or everyone";
 		public string        Syntax        => "<player|steamId|all> [kit]";
 		public List<string>  Aliases       => new List<string>();
-		public List<string>  Permissions   => new List<string> { "kits.admin", "kits.reset" };
+		public List<string>  Permissions   => new List<string> { LanteRenPlugin.AdminPermission, "kits.reset" };
 
 		public void Execute(IRocketPlayer caller, string[] command)
 		{
