@@ -90,7 +90,7 @@ namespace LanteRen
             ITransportConnection tc = player.Player.channel.GetOwnerTransportConnection();
 
             // Only the first 20 kits fit the window; the rest never appear there.
-            int count = System.Math.Min(Kits.Count, WindowSlots);
+            int count = Math.Min(Kits.Count, WindowSlots);
 
             KitsWindow window = new KitsWindow
             {
@@ -550,9 +550,8 @@ namespace LanteRen
 
                 price = kit.PriceXp;
 
-                // The cast holds because steamId is only non-zero when the caller is an
-                // UnturnedPlayer.
-                uint xp = ((UnturnedPlayer)caller).Player.skills.experience;
+                // steamId is only non-zero when the caller is an UnturnedPlayer, so sender is set.
+                uint xp = sender.Player.skills.experience;
 
                 if (price > xp)
                 {
@@ -560,14 +559,14 @@ namespace LanteRen
                     return false;
                 }
             }
-            else if (bypass && caller is UnturnedPlayer)
+            else if (bypass && sender != null)
             {
                 Say(caller, "KitAdminBypass");
             }
 
             // The price comes from the caller's experience, not the target's. A console caller or
             // an admin bypass leaves price at 0, so nothing is taken.
-            if (price > 0) ((UnturnedPlayer)caller).Player.skills.ServerModifyExperience(-(int)price);
+            if (price > 0) sender.Player.skills.ServerModifyExperience(-(int)price);
 
             // Cooldowns, claim counts and the global cooldown are recorded against the caller's
             // SteamID, even when the kit goes to someone else.
@@ -588,11 +587,9 @@ namespace LanteRen
 
             Give(target, kit);
 
-            UnturnedPlayer player = caller as UnturnedPlayer;
-
             // Players are compared by SteamID, so a player giving to themselves gets the self
             // messages.
-            if (player != null && player.CSteamID == target.CSteamID)
+            if (sender != null && sender.CSteamID == target.CSteamID)
             {
                 if (price > 0) Say(target, "KitReceivedPaid", ZChat.V(kit.Name), ZChat.V(price.ToString("N0")));
                 else Say(target, "KitReceived", ZChat.V(kit.Name));
