@@ -30,11 +30,11 @@ namespace LanteRen
 				var asset = KitGiver.Worn(clothing, type);
 				if (asset == null) continue;
 
-				byte q; byte[] s;
-				Worn(clothing, type, out q, out s);
+				byte quality; byte[] state;
+				Worn(clothing, type, out quality, out state);
 
 				// Worn items are recorded at full amount, so From stores their Ammo as 0.
-				var worn = From(asset, q, s, Full(asset));
+				var worn = From(asset, quality, state, Full(asset));
 				// Worn items take the Wear page name and get no grid coordinates.
 				worn.Page = KitPages.Name(KitPages.Wear);
 				captured.Add(worn);
